@@ -719,6 +719,9 @@ namespace PocketSudoku
             lblNumber.Top = ClientSize.Height - lblNumber.Height;
             lblNumber.Left = ClientSize.Width - lblNumber.Width;
 
+            backBuffer = null;
+            pencilImageCache = new Bitmap[512, 10];
+
             lblStatus.Text = "";
             Invalidate();
         }

@@ -1,0 +1,12 @@
+namespace PocketSudoku
+{
+	public enum Difficulty
+	{
+		VeryEasy,
+		Easy,
+		Medium,
+		Hard,
+		VeryHard,
+		Invalid
+	}
+}

@@ -1,0 +1,8 @@
+namespace PocketSudoku
+{
+	public struct SolveStruct
+	{
+		public string     str;		// cell as "xy"
+		public Difficulty diff;
+	}
+}
