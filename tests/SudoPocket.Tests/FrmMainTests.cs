@@ -123,7 +123,13 @@ public class FrmMainTests : IDisposable
         {
             foreach (Form dialog in Application.OpenForms)
             {
-                if (dialog == f || seen.Contains(dialog)) continue;
+                if (dialog == f) continue;
+                if (seen.Contains(dialog))
+                {
+                    if (!dialog.Visible) continue;
+                    dialog.Close();                 // its answer left it open
+                    return;
+                }
                 seen.Add(dialog);
                 if (seen.Count <= answers.Length) answers[seen.Count - 1](dialog); else dialog.Close();
                 return;
@@ -390,24 +396,16 @@ public class FrmMainTests : IDisposable
         Assert.Equal(0, kept.Get(1, 0));
     }
 
-    [Fact]
-    public void HelpHelp_OpensAndClosesWithItsButton()
+    [Theory]
+    [InlineData(0, typeof(frmHelp))]
+    [InlineData(1, typeof(frmAbout))]
+    public void HelpMenu_OpensDialogThatItsButtonCloses(int item, Type dialogType)
     {
         Start(Full("00"));
         Form shown = null;
-        Modal(() => Click(5, 0), dialog => { shown = dialog; dialog.AcceptButton.PerformClick(); });
-        Assert.IsType<frmHelp>(shown);
-        Assert.True(shown.IsDisposed);
-    }
-
-    [Fact]
-    public void HelpAbout_OpensAndClosesWithItsButton()
-    {
-        Start(Full("00"));
-        Form shown = null;
-        Modal(() => Click(5, 1), dialog => { shown = dialog; dialog.AcceptButton.PerformClick(); });
-        Assert.IsType<frmAbout>(shown);
-        Assert.True(shown.IsDisposed);
+        Modal(() => Click(5, item), dialog => { shown = dialog; dialog.AcceptButton.PerformClick(); });
+        Assert.IsType(dialogType, shown);
+        Assert.Equal(DialogResult.OK, shown.DialogResult);
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System;
-
 namespace PocketSudoku
 {
     // One step of the Undo/Redo stacks of frmMain
