@@ -565,8 +565,8 @@ namespace PocketSudoku
 				{
 					if ((Poss[ix][iy] & flag)==flag)
 					{
-						CoordsX.Add (ix);
-						CoordsY.Add (iy);
+						if (CoordsX.IndexOf(ix)==-1) CoordsX.Add (ix);
+						if (CoordsY.IndexOf(iy)==-1) CoordsY.Add (iy);
 					}
 				}
 			}
@@ -744,7 +744,7 @@ namespace PocketSudoku
 					FindPossiblesInSector(Poss, val, sec, out CoordsX, out CoordsY);
 					if ((CoordsX.Count==1) && (CoordsY.Count!=1))
 					{
-						byte xpos=(byte) CoordsX[0];
+						byte xpos=(byte)(int) CoordsX[0];
 						byte ypos=(byte) ((sec/3)*3);
 						int[] arr=new int[3];
 						arr[0]=ypos; arr[1]=ypos+1; arr[2]=ypos+2;
@@ -753,8 +753,8 @@ namespace PocketSudoku
 					}
 					if ((CoordsY.Count==1) && (CoordsX.Count!=1))
 					{
-						byte xpos=(byte) ((sec%3));
-						byte ypos=(byte) CoordsY[0];
+						byte xpos=(byte) ((sec%3)*3);
+						byte ypos=(byte)(int) CoordsY[0];
 						int[] arr=new int[3];
 						arr[0]=xpos; arr[1]=xpos+1; arr[2]=xpos+2;
 						res=arr;
@@ -866,7 +866,7 @@ namespace PocketSudoku
 				bool Matched=false;
 				for (int j=0; j<Size; j++)
 				{
-					Cols[j]=((string)Combos[i])[j+1]-48;
+					Cols[j]=((string)Combos[i])[j]-48;
 					if (SolvedGrid[Cols[j], Row]!=-1) 
 					{
 						Matched=true;
@@ -897,7 +897,7 @@ namespace PocketSudoku
 				bool Matched=false;
 				for (int j=0; j<Size; j++)
 				{
-					Cols[j]=((string)Combos[i])[j+1]-48;
+					Cols[j]=((string)Combos[i])[j]-48;
 					if (SolvedGrid[Column, Cols[j]]!=-1) 
 					{
 						Matched=true;
@@ -977,7 +977,7 @@ namespace PocketSudoku
 				bool Matched=false;
 				for (int j=0; j<Size; j++)
 				{
-					int data=((string)Combos[i])[j+1]-48;
+					int data=((string)Combos[i])[j]-48;
 					Cells[j]=data;
 					cx=gx+data%3;
 					cy=gy+data/3;
@@ -1016,7 +1016,7 @@ namespace PocketSudoku
 								{
 									if ((i==v1) | (i==v2) | (i==v3)) s+=i.ToString ();
 								}
-								Combo3s.Add((string) s);
+								if (Combo3s.IndexOf(s)==-1) Combo3s.Add((string) s);
 
 								for (int v4=0; v4<8; v4++)
 								{
@@ -1027,7 +1027,7 @@ namespace PocketSudoku
 										{
 											if ((i==v1) | (i==v2) | (i==v3) | (i==v4)) s+=i.ToString ();
 										}
-										Combo4s.Add((string) s);
+										if (Combo4s.IndexOf(s)==-1) Combo4s.Add((string) s);
 
 										for (int v5=0; v5<9; v5++)
 										{
@@ -1038,7 +1038,7 @@ namespace PocketSudoku
 												{
 													if ((i==v1) | (i==v2) | (i==v3) | (i==v4) | (i==v5)) s+=i.ToString ();
 												}
-												Combo5s.Add((string) s);
+												if (Combo5s.IndexOf(s)==-1) Combo5s.Add((string) s);
 
 												for (int v6=0; v6<9; v6++)
 												{
@@ -1049,7 +1049,7 @@ namespace PocketSudoku
 														{
 															if ((i==v1) | (i==v2) | (i==v3) | (i==v4) | (i==v5) | (i==v6)) s+=i.ToString ();
 														}
-														Combo6s.Add((string) s);
+														if (Combo6s.IndexOf(s)==-1) Combo6s.Add((string) s);
 													}
 												}
 											}
@@ -1067,6 +1067,7 @@ namespace PocketSudoku
 		private bool FindUnmatchedPatterns(ref int[][] Poss)
 		{
 			bool update=false;
+			if (Combo3s.Count==0) CalcCombos();
 
 			for (int row=0; row<9; row++)
 			{
@@ -1207,7 +1208,7 @@ namespace PocketSudoku
 						if (i==-1)
 						{
 							possibles.Add (pos);
-							count.Add (0);
+							count.Add (1);
 						}
 						else
 						{
@@ -1258,7 +1259,7 @@ namespace PocketSudoku
 						if (i==-1)
 						{
 							possibles.Add (pos);
-							count.Add (0);
+							count.Add (1);
 						}
 						else
 						{
@@ -1312,7 +1313,7 @@ namespace PocketSudoku
 						if (i==-1)
 						{
 							possibles.Add (pos);
-							count.Add (0);
+							count.Add (1);
 						}
 						else
 						{

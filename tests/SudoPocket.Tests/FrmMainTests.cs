@@ -322,6 +322,23 @@ public class FrmMainTests : IDisposable
         Assert.Equal("Couldn't solve the sudoku", Status);
     }
 
+    // hard: a box holds a number's candidates in one row or column only;
+    // very hard: as many cells in a row, column or box as the candidates they share
+    [Theory]
+    [InlineData("040000020002005001000380004000060012361000050000000000805020706024600005090700000", "hard")]
+    [InlineData("000020008090035000768090500004000210300000000080040006000009002005000100030160007", "very hard")]
+    public void Solve_UsesTheTechniquesOfEachLevel(string puzzle, string level)
+    {
+        string[] rows = new string[9];
+        for (int y = 0; y < 9; y++)
+            rows[y] = puzzle.Substring(y * 9, 9);
+        Start(rows);
+        Click(1, 3);
+        Assert.Equal("Solved, difficulty: " + level, Status);
+        bool complete;
+        Assert.True(Grid.Check(out complete) && complete);
+    }
+
     [Fact]
     public void UndoRedo_UpToTwentySteps()
     {
