@@ -276,12 +276,12 @@ namespace PocketSudoku
 
 		private bool CheckForRemove(string Value1, string Value2)
 		{		
-			char z2, z1, x2, x1;			
+			char x1, z1, x2, z2;			
 			bool found=false;
 			for (int i=0; i<9; i++)
 			{
-				x2=Value1[  i]; z1=Value1[i+9];
-				x1=Value2[  i]; z2=Value2[i+9];
+				x1=Value1[  i]; z1=Value1[i+9];
+				x2=Value2[  i]; z2=Value2[i+9];
 				if ((z1==z2) && (x1==x2))
 				{
 					found=true;
@@ -889,7 +889,7 @@ namespace PocketSudoku
 		private bool DoColumnCombos(ref int[][] Poss, int Column, int Size, ArrayList Combos)
 		{
 			bool update=false;
-			int[] Cols=new int[Size];
+			int[] Rows=new int[Size];
 			string[] Values=new string[Size];
 
 			for (int i=0; i<Combos.Count; i++)
@@ -897,21 +897,21 @@ namespace PocketSudoku
 				bool Matched=false;
 				for (int j=0; j<Size; j++)
 				{
-					Cols[j]=((string)Combos[i])[j]-48;
-					if (SolvedGrid[Column, Cols[j]]!=-1) 
+					Rows[j]=((string)Combos[i])[j]-48;
+					if (SolvedGrid[Column, Rows[j]]!=-1) 
 					{
 						Matched=true;
 						break;
 					}
 					else
 					{
-						Values[j]=CellPossibilitiesToChar(Poss[Column][Cols[j]]);
+						Values[j]=CellPossibilitiesToChar(Poss[Column][Rows[j]]);
 					}
 				}
 				if (!Matched)
 				{
 					string s=GetUniquePossibles(Values);
-					if ((s.Length==Size) && (RemovePossiblesFromColumn(ref Poss, s, Column, Cols))) update=true;
+					if ((s.Length==Size) && (RemovePossiblesFromColumn(ref Poss, s, Column, Rows))) update=true;
 				}
 			}
 			return update;
@@ -1102,7 +1102,7 @@ namespace PocketSudoku
 
 		private bool FindXWingPatterns(ref int[][] Poss)
 		{
-			ArrayList Cells, Rows;
+			ArrayList Cells;
 			bool update=false;
 			for (int val=0; val<9; val++)						// find 'rectangles' of cells in rows and columns
 			{														// that contain a specific value. That value can
@@ -1113,12 +1113,12 @@ namespace PocketSudoku
 					{
 						if (x2!=x1)
 						{
-							ArrayList Rows2=new ArrayList();
+							ArrayList Cols2=new ArrayList();
 							ArrayList  rows=new ArrayList();
 							FindPossiblesInColumn(Poss, val, x1, out Cells);
 							if (Cells.Count==2)						// exact 2 cells can contain the value
 							{
-								Rows2.Add (x1);
+								Cols2.Add (x1);
 								for (int i=0; i<Cells.Count; i++)
 								{
 									if (rows.IndexOf(Cells[i])==-1) rows.Add (Cells[i]);
@@ -1128,17 +1128,17 @@ namespace PocketSudoku
 							FindPossiblesInColumn(Poss, val, x2, out Cells);
 							if (Cells.Count==2)						// exact 2 cells can contain the value in column other than x1
 							{
-								Rows2.Add(x2);
+								Cols2.Add(x2);
 								for (int i=0; i<Cells.Count; i++)		// if so, find rows that are common
 								{
 									if (rows.IndexOf(Cells[i])==-1) rows.Add (Cells[i]);
 								}
 							}
 							Cells.Clear();
-							if ((Rows2.Count==2) && (rows.Count==2))	// want exact 2 columns and 2 rows
+							if ((Cols2.Count==2) && (rows.Count==2))	// want exact 2 columns and 2 rows
 							{
 								int[] col=new int[2];
-								col[0]=(int) Rows2[0]; col[1]=(int) Rows2[1];
+								col[0]=(int) Cols2[0]; col[1]=(int) Cols2[1];
 
 								if (RemovePossiblesFromRow(ref Poss, val, (int) rows[0], col)) update=true;
 								if (RemovePossiblesFromRow(ref Poss, val, (int) rows[1], col)) update=true;
@@ -1154,26 +1154,26 @@ namespace PocketSudoku
 						{
 							ArrayList Rows2=new ArrayList();
 							ArrayList  cols=new ArrayList();
-							FindPossiblesInRow(Poss, val, y1, out Rows);
-							if (Rows.Count==2)
+							FindPossiblesInRow(Poss, val, y1, out Cells);
+							if (Cells.Count==2)
 							{
 								Rows2.Add(y1);
-								for (int i=0; i<Rows.Count; i++)
+								for (int i=0; i<Cells.Count; i++)
 								{
-									if (cols.IndexOf(Rows[i])==-1) cols.Add (Rows[i]);
+									if (cols.IndexOf(Cells[i])==-1) cols.Add (Cells[i]);
 								}
 							}
-							Rows.Clear();
-							FindPossiblesInRow(Poss, val, y2, out Rows);
-							if (Rows.Count==2)
+							Cells.Clear();
+							FindPossiblesInRow(Poss, val, y2, out Cells);
+							if (Cells.Count==2)
 							{
 								Rows2.Add(y2);
-								for (int i=0; i<Rows.Count; i++)
+								for (int i=0; i<Cells.Count; i++)
 								{
-									if (cols.IndexOf(Rows[i])==-1) cols.Add (Rows[i]);
+									if (cols.IndexOf(Cells[i])==-1) cols.Add (Cells[i]);
 								}
 							}
-							Rows.Clear();
+							Cells.Clear();
 							if ((Rows2.Count==2) && (cols.Count==2))
 							{
 								int[] row=new int[2];
@@ -1478,7 +1478,7 @@ namespace PocketSudoku
 
 			Difficulty Diff;
 			bool   Try100=false;
-			int    y, x;
+			int    x, y;
 			sbyte  Value;
 
 			ArrayList PossSolvables=new ArrayList();
@@ -1486,10 +1486,10 @@ namespace PocketSudoku
 			for (int i=0; i<UsedList.Count; i++)
 			{
 				string s=(string)UsedList[i];
-				y=s[0]-48;
-				x=s[1]-48;
-				Value=Grid[y,x];
-				Grid[y,x]=-1;
+				x=s[0]-48;
+				y=s[1]-48;
+				Value=Grid[x,y];
+				Grid[x,y]=-1;
 				Diff=ActDiff;
 				if (SolveIt(MaxDiff, ref Diff))
 				{
@@ -1498,7 +1498,7 @@ namespace PocketSudoku
 					PossSolvables.Add(SS);		// got a possible solve here
 					if (Diff==MaxDiff) Try100=true;
 				}
-				Grid[y,x]=Value;		// restore
+				Grid[x,y]=Value;		// restore
 			}
 
 			int MaxCnt;		// remember how many was available
@@ -1527,11 +1527,11 @@ namespace PocketSudoku
 				int ix=rnd.Next(TmpMaxCnt);
 				SolveStruct SS=(SolveStruct) PossSolvables[ix];
 				string s=SS.str;
-				y=s[0]-48;
-				x=s[1]-48;
+				x=s[0]-48;
+				y=s[1]-48;
 				Diff=SS.diff;
-				Value=Grid[y,x];
-				Grid[y,x]=-1;
+				Value=Grid[x,y];
+				Grid[x,y]=-1;
 				PossSolvables.RemoveAt(ix);
 				ArrayList PickedUsed=new ArrayList();
 				for (int i=0; i<PossSolvables.Count; i++)
@@ -1545,7 +1545,7 @@ namespace PocketSudoku
 
 				if (!Try100)
 				{
-					Grid[y,x]=Value;
+					Grid[x,y]=Value;
 					PossSolvables.Add(SS);				// added again, lets try others (as yet untried at this level)
 				}
 				MaxCnt      -= 12;			// only 1 in 12 tried!
@@ -1628,15 +1628,15 @@ namespace PocketSudoku
 			{
 				int ix=rnd.Next(UsedList.Count);
 				string s=(string)UsedList[ix];
-				int y=s[0]-48;
-				int x=s[1]-48;
+				int x=s[0]-48;
+				int y=s[1]-48;
 				UsedList.RemoveAt(ix);
-				sbyte Value=Grid[y,x];
-				Grid[y,x]=-1;
+				sbyte Value=Grid[x,y];
+				Grid[x,y]=-1;
 				m_TryCount=0;
 				Difficulty ActDiff=Difficulty.VeryEasy;
 				if (RecurseSolve(ref UsedList, 10, par, diff, ref ActDiff) && (ActDiff==diff)) removed=true;
-				if (!removed) Grid[y,x]=Value;
+				if (!removed) Grid[x,y]=Value;
 				UsedList.Add (s);
 			}
 			SetCurrentOriginal();						// number of original filled cells is now fixed and can not be cleared anymore
