@@ -46,7 +46,6 @@ namespace PocketSudoku
 			return 0;
 		}
 		private byte FlagToId(int flag)
-
 		{
 			switch (flag)
 			{
@@ -343,7 +342,7 @@ namespace PocketSudoku
 			{
 				for (int y=0; y<9; y++)
 				{
-					if (Grid[x,y]!=-1) used.Add (((string)(x.ToString()+y.ToString())));
+					if (Grid[x,y]!=-1) used.Add (x.ToString()+y.ToString());
 				}
 			}
 			return used;
@@ -357,7 +356,7 @@ namespace PocketSudoku
 			{
 				for (int y=0; y<9; y++)
 				{
-					if (Grid[x,y]==-1) free.Add (((string) (x.ToString()+y.ToString())));
+					if (Grid[x,y]==-1) free.Add (x.ToString()+y.ToString());
 				}
 			}
 			return free;
@@ -735,7 +734,6 @@ namespace PocketSudoku
 		private bool FindSectorPossibilities(ref int[][] Poss)
 		{
 			bool update=false;
-			int[] res; 
 			for (byte sec=0; sec<9; sec++)
 			{
 				for (byte val=0; val<9; val++)
@@ -744,21 +742,19 @@ namespace PocketSudoku
 					FindPossiblesInSector(Poss, val, sec, out CoordsX, out CoordsY);
 					if ((CoordsX.Count==1) && (CoordsY.Count!=1))
 					{
-						byte xpos=(byte)(int) CoordsX[0];
-						byte ypos=(byte) ((sec/3)*3);
+						int xpos=(int) CoordsX[0];
+						int ypos=(sec/3)*3;
 						int[] arr=new int[3];
 						arr[0]=ypos; arr[1]=ypos+1; arr[2]=ypos+2;
-						res=arr;
-						if (RemovePossiblesFromColumn(ref Poss, val, xpos, res)) update=true;
+						if (RemovePossiblesFromColumn(ref Poss, val, xpos, arr)) update=true;
 					}
 					if ((CoordsY.Count==1) && (CoordsX.Count!=1))
 					{
-						byte xpos=(byte) ((sec%3)*3);
-						byte ypos=(byte)(int) CoordsY[0];
+						int xpos=(sec%3)*3;
+						int ypos=(int) CoordsY[0];
 						int[] arr=new int[3];
 						arr[0]=xpos; arr[1]=xpos+1; arr[2]=xpos+2;
-						res=arr;
-						if (RemovePossiblesFromRow(ref Poss, val, ypos, res)) update=true;
+						if (RemovePossiblesFromRow(ref Poss, val, ypos, arr)) update=true;
 					}
 				}
 			}
@@ -1016,7 +1012,7 @@ namespace PocketSudoku
 								{
 									if ((i==v1) | (i==v2) | (i==v3)) s+=i.ToString ();
 								}
-								if (Combo3s.IndexOf(s)==-1) Combo3s.Add((string) s);
+								if (Combo3s.IndexOf(s)==-1) Combo3s.Add(s);
 
 								for (int v4=0; v4<8; v4++)
 								{
@@ -1027,7 +1023,7 @@ namespace PocketSudoku
 										{
 											if ((i==v1) | (i==v2) | (i==v3) | (i==v4)) s+=i.ToString ();
 										}
-										if (Combo4s.IndexOf(s)==-1) Combo4s.Add((string) s);
+										if (Combo4s.IndexOf(s)==-1) Combo4s.Add(s);
 
 										for (int v5=0; v5<9; v5++)
 										{
@@ -1038,7 +1034,7 @@ namespace PocketSudoku
 												{
 													if ((i==v1) | (i==v2) | (i==v3) | (i==v4) | (i==v5)) s+=i.ToString ();
 												}
-												if (Combo5s.IndexOf(s)==-1) Combo5s.Add((string) s);
+												if (Combo5s.IndexOf(s)==-1) Combo5s.Add(s);
 
 												for (int v6=0; v6<9; v6++)
 												{
@@ -1049,7 +1045,7 @@ namespace PocketSudoku
 														{
 															if ((i==v1) | (i==v2) | (i==v3) | (i==v4) | (i==v5) | (i==v6)) s+=i.ToString ();
 														}
-														if (Combo6s.IndexOf(s)==-1) Combo6s.Add((string) s);
+														if (Combo6s.IndexOf(s)==-1) Combo6s.Add(s);
 													}
 												}
 											}
@@ -1453,12 +1449,12 @@ namespace PocketSudoku
 
 					if ((RemainingFree!=0) && (!update))
 					{
-						if (((int)ActDiff>=(int) Difficulty.Medium) && (BasicRemoves(ref PossibleValues))) update=true;
-						else if (((int)ActDiff>=(int) Difficulty.Hard) && (FindSectorPossibilities(ref PossibleValues))) update=true;
-						else if (((int)ActDiff>=(int) Difficulty.Hard) && (FindSectorPossibilities2(ref PossibleValues))) update=true;
-						else if (((int)ActDiff>=(int) Difficulty.VeryHard) && (FindUnmatchedPatterns(ref PossibleValues))) update=true;
-						else if (((int)ActDiff>=(int) Difficulty.VeryHard) && (FindXWingPatterns(ref PossibleValues))) update=true;
-						else if (((int)ActDiff>=(int) Difficulty.Hard) && (FindMatchedPatterns(ref PossibleValues))) update=true;
+						if ((ActDiff>=Difficulty.Medium) && (BasicRemoves(ref PossibleValues))) update=true;
+						else if ((ActDiff>=Difficulty.Hard) && (FindSectorPossibilities(ref PossibleValues))) update=true;
+						else if ((ActDiff>=Difficulty.Hard) && (FindSectorPossibilities2(ref PossibleValues))) update=true;
+						else if ((ActDiff>=Difficulty.VeryHard) && (FindUnmatchedPatterns(ref PossibleValues))) update=true;
+						else if ((ActDiff>=Difficulty.VeryHard) && (FindXWingPatterns(ref PossibleValues))) update=true;
+						else if ((ActDiff>=Difficulty.Hard) && (FindMatchedPatterns(ref PossibleValues))) update=true;
 					}
 				}
 				while ((RemainingFree!=0) && update);
@@ -1602,8 +1598,8 @@ namespace PocketSudoku
 						{
 							for (by=0; by<3; by++)
 							{
-								xp=(int) (Output[p+9]-'0'+by*3);
-								yp=(int) (Output[p]-'0'+bx*3);
+								xp=Output[p+9]-'0'+by*3;
+								yp=Output[p]-'0'+bx*3;
 								if (Grid[xp,yp]!=-1) return false;
 
 								Grid[xp,yp]=Value;
