@@ -354,11 +354,11 @@ namespace PocketSudoku
             // Thin grid lines
             for (int i = 1; i < 9; i++)
             {
-                g.DrawLine(blackPen, (i) * width / 9, 0, (i) * width / 9, width);
+                g.DrawLine(blackPen, i * width / 9, 0, i * width / 9, width);
             }
             for (int i = 1; i < 9; i++)
             {
-                g.DrawLine(blackPen, 0, (i) * width / 9, width, (i) * width / 9);
+                g.DrawLine(blackPen, 0, i * width / 9, width, i * width / 9);
             }
             // Thick grid lines
             for (int i = 1; i < 3; i++)
@@ -378,11 +378,11 @@ namespace PocketSudoku
                     {
                         if (Grid.Original(f, e))
                         {
-                            TextCenter(n.ToString(), g, fontBig, (n == m_iValScroll) ? blueBrush : blackBrush, ((float)f + (float)0.5) * cellSide, ((float)e + (float)0.5) * cellSide);
+                            TextCenter(n.ToString(), g, fontBig, (n == m_iValScroll) ? blueBrush : blackBrush, (f + 0.5f) * cellSide, (e + 0.5f) * cellSide);
                         }
                         else
                         {
-                            TextCenter(n.ToString(), g, fontBig, (n == m_iValScroll) ? blueBrush : blackBrush, ((float)f + (float)0.5) * cellSide, ((float)e + (float)0.5) * cellSide);
+                            TextCenter(n.ToString(), g, fontBig, (n == m_iValScroll) ? blueBrush : blackBrush, (f + 0.5f) * cellSide, (e + 0.5f) * cellSide);
                         }
                     }
                     else if (PencilMarks.Checked)
@@ -404,17 +404,16 @@ namespace PocketSudoku
             int index = 0;
             for (int f = 0; f < 9; f++)
             {
-                int newIndex = index << 1;
-                int flagDiv3;
+                int shown;
                 if (foundNumbers[f + 1] || Grid.PencilMarks[i, j, f])
                 {
-                    flagDiv3 = 0;
+                    shown = 0;
                 }
                 else
                 {
-                    flagDiv3 = 1;
+                    shown = 1;
                 }
-                index = newIndex + flagDiv3;
+                index = (index << 1) + shown;
             }
             if (foundNumbers[currNumber] || Grid.PencilMarks[i, j, currNumber - 1])
             {
@@ -431,7 +430,7 @@ namespace PocketSudoku
                         if (!foundNumbers[f + 1] && !Grid.PencilMarks[i, j, f])
                             TextCenter((f + 1).ToString(), g, f + 1 != m_iValScroll ? fontPencil : fontPencilBold,
                                        f + 1 != m_iValScroll ? brushBlack : brushPencil,
-                                       (float)((f % 3) / 3f + 0.2f) * cellSide, (float)((f / 3) / 3f + 0.2f) * cellSide);
+                                       ((f % 3) / 3f + 0.2f) * cellSide, ((f / 3) / 3f + 0.2f) * cellSide);
                     }
                 }
                 pencilImageCache[index, currNumber] = bmp;
