@@ -84,7 +84,7 @@ namespace PocketSudoku
 				for (int y=0; y<9; y++)
 				{
 					Grid[x,y]       =grid[x,y];
-					IsOriginal[x,y]=isOriginal[x,y];
+					IsOriginal[x,y] =isOriginal[x,y];
 					for (int z=0; z<9; z++)
 					{
 						PencilMarks[x,y,z]=pencilMarks[x,y,z];
@@ -108,7 +108,7 @@ namespace PocketSudoku
 				for (int j=0; j<9; j++)
 				{
 					writer.Write (Grid        [i,j]);
-					writer.Write (IsOriginal[i,j]);
+					writer.Write (IsOriginal  [i,j]);
 				}
 			}
 			writer.Write ((byte) diff);
@@ -132,7 +132,7 @@ namespace PocketSudoku
 					{
 						sbyte v=((str[x]>'0') && (str[x]<='9') ? (sbyte) (str[x]-'1') : (sbyte) (-1));
 						Grid        [x,y]=v;
-						IsOriginal[x,y]=(byte) ((v==-1) ? 0 : 1);
+						IsOriginal  [x,y]=(byte) ((v==-1) ? 0 : 1);
 					}
 				}
 				reader.Close ();
@@ -151,7 +151,7 @@ namespace PocketSudoku
 				for (int y=0; y<9; y++)
 				{
 					Grid        [x,y]=reader.ReadSByte ();
-					IsOriginal[x,y]=reader.ReadByte  ();
+					IsOriginal  [x,y]=reader.ReadByte  ();
 				}
 			}
 			diff       =(Difficulty) reader.ReadByte ();
@@ -215,7 +215,7 @@ namespace PocketSudoku
 		{
 			Grid        =new sbyte[9,9];
 			SolvedGrid  =new sbyte[9,9];
-			IsOriginal=new byte[9,9];
+			IsOriginal  =new byte[9,9];
 			BackupGrid  =new sbyte[9,9];
 			PencilMarks =new bool[9,9,9];
 
