@@ -100,23 +100,25 @@ namespace PocketSudoku
 
 		public bool  SaveToFile(string FileName, Difficulty diff, bool pencilMarks)
 		{
-			FileStream fStream=new FileStream(FileName, FileMode.Create);
-			BinaryWriter writer=new BinaryWriter(fStream);
-			
-			for (int i=0; i<9; i++)
+			using (FileStream fStream=new FileStream(FileName, FileMode.Create))
 			{
-				for (int j=0; j<9; j++)
-				{
-					writer.Write (Grid        [i,j]);
-					writer.Write (IsOriginal  [i,j]);
-				}
-			}
-			writer.Write ((byte) diff);
-			writer.Write (pencilMarks);
+				BinaryWriter writer=new BinaryWriter(fStream);
 
-			writer.Close();
-			fStream.Close();
-			return true;
+				for (int i=0; i<9; i++)
+				{
+					for (int j=0; j<9; j++)
+					{
+						writer.Write (Grid        [i,j]);
+						writer.Write (IsOriginal  [i,j]);
+					}
+				}
+				writer.Write ((byte) diff);
+				writer.Write (pencilMarks);
+
+				writer.Close();
+				fStream.Close();
+				return true;
+			}
 		}
 
 		// load from text file
@@ -143,23 +145,25 @@ namespace PocketSudoku
 		public bool LoadFromFile(string FileName, out Difficulty diff, out bool pencilMarks)
 		{
 			PencilMarks=new bool[9,9,9];
-			FileStream fStream=new FileStream(FileName, FileMode.Open);
-			BinaryReader reader=new BinaryReader(fStream);
-
-			for (int x=0; x<9; x++)
+			using (FileStream fStream=new FileStream(FileName, FileMode.Open))
 			{
-				for (int y=0; y<9; y++)
-				{
-					Grid        [x,y]=reader.ReadSByte ();
-					IsOriginal  [x,y]=reader.ReadByte  ();
-				}
-			}
-			diff       =(Difficulty) reader.ReadByte ();
-			pencilMarks=reader.ReadBoolean ();
+				BinaryReader reader=new BinaryReader(fStream);
 
-			reader.Close();
-			fStream.Close();
-			return true;
+				for (int x=0; x<9; x++)
+				{
+					for (int y=0; y<9; y++)
+					{
+						Grid        [x,y]=reader.ReadSByte ();
+						IsOriginal  [x,y]=reader.ReadByte  ();
+					}
+				}
+				diff       =(Difficulty) reader.ReadByte ();
+				pencilMarks=reader.ReadBoolean ();
+
+				reader.Close();
+				fStream.Close();
+				return true;
+			}
 		}
 
 		public void SaveState()

@@ -396,6 +396,7 @@ public class FrmMainTests : IDisposable
         File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
         Assert.Equal("Open, Error", Open(path));
         Assert.Equal(80, Grid.UsedCellCount());
+        File.WriteAllBytes(path, new byte[0]);     // the file is closed
     }
 
     [Fact]
