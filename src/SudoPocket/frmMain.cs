@@ -43,6 +43,7 @@ namespace PocketSudoku
         private bool m_bCleared;
         private System.Windows.Forms.MenuItem PencilMarks;
         private System.Threading.Thread genThread;
+        private readonly object genLock = new object();
         private System.Windows.Forms.MenuItem mnuResetMarks;
         private System.Windows.Forms.MenuItem menuUndo;
         private System.Windows.Forms.MenuItem menuRedo;
@@ -392,9 +393,17 @@ namespace PocketSudoku
                         imageAttributes.SetColorKey(Color.White, Color.White);
                         g.DrawImage(pencilImage, new Rectangle((int)(f * cellSide), (int)(e * cellSide), pencilImage.Width, pencilImage.Height),
                         0, 0, pencilImage.Width, pencilImage.Height, GraphicsUnit.Pixel, imageAttributes);
+                        imageAttributes.Dispose();
                     }
                 }
 
+            blackPen.Dispose();
+            blackBrush.Dispose();
+            blueBrush.Dispose();
+            redBrush.Dispose();
+            fontBig.Dispose();
+            fontPencil.Dispose();
+            fontPencilBold.Dispose();
         }
 
         private Bitmap GetPencilImage(byte i, byte j, byte currNumber, float cellSide,
@@ -489,7 +498,7 @@ namespace PocketSudoku
                     if (complete)
                     {
                         if (MessageBox.Show("You solved this puzzle in " +
-                            DateTime.Now.Subtract(startInstant).Minutes + " minutes.\r\n" +
+                            (int)DateTime.Now.Subtract(startInstant).TotalMinutes + " minutes.\r\n" +
                             "Press OK to start a new puzzle.", "Congratulations",
                             MessageBoxButtons.OKCancel, MessageBoxIcon.None,
                             MessageBoxDefaultButton.Button1) == DialogResult.OK)
@@ -523,7 +532,14 @@ namespace PocketSudoku
             int count = Grid.UsedCellCount();
             if (count > 0 && count < CGrid.TotalCellCount)
             {
-                Grid.SaveToFile(StartupFile, GetDifficulty(), PencilMarks.Checked);
+                lock (genLock)          // the next puzzle must not overwrite the game
+                {
+                    if (genThread != null)
+                    {
+                        genThread.Abort();
+                    }
+                    Grid.SaveToFile(StartupFile, GetDifficulty(), PencilMarks.Checked);
+                }
             }
             Application.Exit();
         }
@@ -547,15 +563,18 @@ namespace PocketSudoku
 
         private void ThreadPrepareNextRun()
         {
-            newGridReady = false;
             Difficulty difficulty = GetDifficulty();
             CGrid grid = new CGrid();
-            if (grid.Generate(difficulty))
+            bool generated = grid.Generate(difficulty);
+            lock (genLock)
             {
-                grid.SaveToFile(StartupFile, difficulty, PencilMarks.Checked);
+                if (generated)
+                {
+                    grid.SaveToFile(StartupFile, difficulty, PencilMarks.Checked);
+                }
+                newGridReady = true;
+                genThread = null;
             }
-            newGridReady = true;
-            genThread = null;
             NewGridReady(); // I'm on a background thread, so it's safer to delegate
         }
         delegate void NewGridReadyDelegate();
@@ -628,15 +647,19 @@ namespace PocketSudoku
             {
             }
 
-            if (genThread != null)
+            lock (genLock)          // no abort while the thread saves or clears genThread
             {
-                genThread.Abort();
+                if (genThread != null)
+                {
+                    genThread.Abort();
+                }
+                newGridReady = false;
+                // Prepare next sudoku on background
+                genThread = new Thread(new ThreadStart(ThreadPrepareNextRun));
+                genThread.Priority = ThreadPriority.BelowNormal;
+                genThread.IsBackground = true;
+                genThread.Start();
             }
-            // Prepare next sudoku on background
-            genThread = new Thread(new ThreadStart(ThreadPrepareNextRun));
-            genThread.Priority = ThreadPriority.BelowNormal;
-            genThread.IsBackground = true;
-            genThread.Start();
         }
 
         private void fileGen_Click(object sender, System.EventArgs e)
@@ -718,7 +741,10 @@ namespace PocketSudoku
             lblNumber.Top = ClientSize.Height - lblNumber.Height;
             lblNumber.Left = ClientSize.Width - lblNumber.Width;
 
+            if (backBuffer != null) backBuffer.Dispose();
             backBuffer = null;
+            foreach (Bitmap pencilImage in pencilImageCache)
+                if (pencilImage != null) pencilImage.Dispose();
             pencilImageCache = new Bitmap[512, 10];
 
             lblStatus.Text = "";

@@ -52,12 +52,13 @@ public class FrmMainTests : IDisposable
 
     public void Dispose()
     {
-        Thread gen = (Thread)Field("genThread");
-        if (gen != null)
+        Thread gen;
+        lock (Field("genLock"))         // as the program stops it: not while it saves startup.sud
         {
-            gen.Abort();
-            gen.Join();
+            gen = (Thread)Field("genThread");
+            if (gen != null) gen.Abort();
         }
+        if (gen != null) gen.Join();
         Pump(100);
         f.Dispose();
     }
@@ -204,7 +205,8 @@ public class FrmMainTests : IDisposable
     public void Level_ChecksOneAndPreparesNextPuzzleAtIt()
     {
         Start(Full("00"));
-        Click(2, 2);
+        WaitFor(() => Status == "New grid ready");
+        Assert.Equal("Please wait", Modal(() => { Click(2, 2); Click(1, 1); }));    // not the puzzle of the level before
         for (int i = 0; i < 5; i++)
             Assert.Equal(i == 2, Item(2, i).Checked);
         WaitFor(() => Status == "New grid ready");
@@ -241,7 +243,12 @@ public class FrmMainTests : IDisposable
         Start(Full("44"));
         Key(Keys.Down);                 // 1 -> 9
         for (int i = 1; i < 9 - V(4, 4); i++) Key(Keys.Left);
-        Assert.Equal("Congratulations", Modal(() => Tap(4, 4)));
+        typeof(frmMain).GetField("startInstant", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(f, DateTime.Now.AddMinutes(-75));
+        string text = null;             // Mono's message box keeps its text in msgbox_text
+        Assert.Equal("Congratulations", Modal(() => Tap(4, 4),
+            dialog => text = (string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)));
+        Assert.StartsWith("You solved this puzzle in 75 minutes.", text);
         Assert.Equal(81, Grid.UsedCellCount());
     }
 
@@ -402,10 +409,11 @@ public class FrmMainTests : IDisposable
     [Fact]
     public void Exit_KeepsUnfinishedGame()
     {
-        Start(Full("00", "10"));
-        WaitFor(() => Status == "New grid ready");
+        Start(Full("00", "10"), Difficulty.VeryHard);
+        Thread gen = (Thread)Field("genThread");
         Tap(0, 0);
-        Click(0, 2);
+        Click(0, 2);                    // while the next puzzle is being made
+        gen.Join();
         CGrid kept = new CGrid();
         Difficulty level;
         bool marks;
@@ -430,8 +438,14 @@ public class FrmMainTests : IDisposable
     public void Resize_PaintedGridFollowsNewSize()
     {
         Start(Full("00"));
+        Bitmap buffer = (Bitmap)Field("backBuffer");
+        Bitmap pencil = null;
+        foreach (Bitmap b in (Bitmap[,])Field("pencilImageCache"))
+            if (b != null) pencil = b;
         f.ClientSize = new Size(420, 470);
         Pump(100);
+        Assert.Throws<ArgumentException>(() => buffer.Width);   // the old images are released
+        Assert.Throws<ArgumentException>(() => pencil.Width);
         Bitmap painted = new Bitmap(420, 470);
         f.DrawToBitmap(painted, new Rectangle(0, 0, 420, 470));
         int third = 420 * 2 / 3 - 1;  // a thick line of the grid, 420 wide now
